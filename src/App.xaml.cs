@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace Launcher
@@ -51,9 +52,9 @@ namespace Launcher
 						args.Append(" ");
 					}
 
-					// Each argument is wrapped in quotes so spaces survive, but embedded quotes
-					// are not escaped.
-					args.Append("\"" + str.v + "\"");
+					// Each argument is wrapped in quotes so spaces survive; embedded quotes and
+					// the backslashes before them or at the end are escaped so it arrives whole.
+					args.Append("\"" + Regex.Replace(Regex.Replace(str.v, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"");
 
 					if (str.v == "/wldiag")
 					{
