@@ -45,18 +45,18 @@ namespace Launcher
 
 				//起動引数作る
 				var args = new StringBuilder();
-				foreach (var str in e.Args.Select((v, i) => (v: v, i: i)))
+				foreach (var arg in e.Args.Select((v, i) => (v, i)))
 				{
-					if (str.i > 0)
+					if (arg.i > 0)
 					{
 						args.Append(" ");
 					}
 
 					// Each argument is wrapped in quotes so spaces survive; embedded quotes and
 					// the backslashes before them or at the end are escaped so it arrives whole.
-					args.Append("\"" + Regex.Replace(Regex.Replace(str.v, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"");
+					args.Append("\"" + Regex.Replace(Regex.Replace(arg.v, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"");
 
-					if (str.v == "/wldiag")
+					if (arg.v == "/wldiag")
 					{
 						//後に使うので判定しておく。
 						isWldiag = true;
